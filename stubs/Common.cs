@@ -133,7 +133,7 @@ namespace Melmedex.Tools.Common
                 return required ? throw new ArgumentException(description + " is not named.") : null;
             string found = Path.IsPathRooted(file) ? file
                 : new[] { Environment.CurrentDirectory, AppContext.BaseDirectory }.Select(folder => Path.Combine(folder, file)).FirstOrDefault(File.Exists);
-            if (found != null && File.Exists(found)) return found;
+            if (File.Exists(found)) return found;
             if (throwIfMissing) throw new FileNotFoundException(description + " not found: " + file, file);
             return null;
         }
