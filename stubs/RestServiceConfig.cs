@@ -61,7 +61,7 @@ namespace Melmedex.Tools.RestServiceConfig
             services.AddSingleton<IActionContextAccessor, ActionContextAccessor>();
             services.AddMvcCore().ConfigureApplicationPartManager(manager =>
             {
-                foreach (Assembly assembly in ApiDefinitions.Select(api => api.Assembly).Distinct())
+                foreach (Assembly assembly in ApiDefinitions.Select(api => api.Assembly))
                 {
                     if (!manager.ApplicationParts.OfType<AssemblyPart>().Any(part => part.Assembly == assembly))
                         manager.ApplicationParts.Add(new AssemblyPart(assembly));
