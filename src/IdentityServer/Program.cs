@@ -57,8 +57,7 @@ namespace Melmedex.IdentityServer
 
             }
             LogService.Info("Resolving {0}", localFileAssumption);
-            Assembly assembly = Assembly.LoadFrom(localFileAssumption);
-            return assembly;
+            return Assembly.LoadFrom(localFileAssumption);
         }
 
         /// <summary>
@@ -189,9 +188,7 @@ namespace Melmedex.IdentityServer
             // logging reads EnvironmentInfoService from it.
             await settings.CreateServicesIfNeededAsync();
 
-            string url = settings.Url;
-
-            await Run(filteredArgs.ToArray(), url, settings.ApiSettings, runHost: settings.RunHost);
+            await Run(filteredArgs.ToArray(), settings.Url, settings.ApiSettings, runHost: settings.RunHost);
 
             // Reached only after the host stops, or at once when RunHost is false.
             ServiceCollection.Instance.Clear();
