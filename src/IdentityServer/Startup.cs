@@ -63,8 +63,7 @@ namespace Melmedex.IdentityServer
                 ApiSettingsRegistry.AddApiSettings(apiSetting);
 
                 // Loading by name can trigger the AssemblyResolve handler registered in Main.
-                var dynamicallyCreateAssemby = Assembly.Load(apiSetting.Assembly);
-                ApiDefinition apiDefinition = new ApiDefinition { Assembly = dynamicallyCreateAssemby, ApiSettings = apiSetting };
+                ApiDefinition apiDefinition = new ApiDefinition { Assembly = Assembly.Load(apiSetting.Assembly), ApiSettings = apiSetting };
 
                 ServiceConfigHelper.ApiDefinitions.Add(apiDefinition);
                 LogService.Info("API Loaded " + apiSetting.Name + " version " + DetermineApiVersion(apiDefinition));
@@ -208,7 +207,7 @@ namespace Melmedex.IdentityServer
             // and credentials are allowed only for listed origins.
             app.UseCors(b => b
                 .SetIsOriginAllowed((host) => corsOriginAllowed.Any(origin => string.Compare(host, origin, true) == 0))
-                .WithOrigins(corsOriginAllowed.ToArray())
+                .WithOrigins(corsOriginAllowed)
                 .AllowAnyHeader()
                 .AllowAnyMethod()
                 .AllowCredentials()
